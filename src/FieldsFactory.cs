@@ -44,9 +44,9 @@ namespace iContactCfg
 		public FieldsFactory(Form form)
 		{
 			this.form = form;
-			// CodeBase is a URI-style path, so the directory name is taken from it; every data
-			// file is then looked up next to the executable.
-			programPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+			// CodeBase is a URI ("file:///..."), so the directory name is taken from its local
+			// path; every data file is then looked up next to the executable.
+			programPath = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
 			Graphics gr = this.form.CreateGraphics();
 			// The help button is as wide as a "?" plus 12 pixels of padding, and the same width is
 			// reused for the "..." file button.

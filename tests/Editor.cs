@@ -142,43 +142,29 @@ namespace iContactCfg.Tests
 					dialog.DialogResult = (DialogResult)answer;
 					return;
 				}
-				ArrayList combos = new ArrayList();
-				Collect(dialog, combos);
+				ArrayList controls = new ArrayList();
+				Collect(dialog, controls);
 				string texts = "|";
-				foreach(ComboBox combo in combos) texts += combo.Text+"|";
+				foreach(Control control in controls) if(control is ComboBox) texts += control.Text+"|";
 				seen.Add(texts);
 				if(answer is string)
 				{
 					// The path is typed into the file name box, which has the focus, and opened.
 					dialog.ActiveControl.Text = (string)answer;
-					Click(dialog, "Open");
+					foreach(Control control in controls) if(control is Button && control.Text == "Open") ((Button)control).PerformClick();
 				}
 				else dialog.DialogResult = DialogResult.Cancel;
 				return;
 			}
 		}
 
-		private static void Collect(Control parent, ArrayList combos)
+		private static void Collect(Control parent, ArrayList controls)
 		{
 			foreach(Control control in parent.Controls)
 			{
-				if(control is ComboBox) combos.Add(control);
-				Collect(control, combos);
+				controls.Add(control);
+				Collect(control, controls);
 			}
-		}
-
-		private static bool Click(Control parent, string text)
-		{
-			foreach(Control control in parent.Controls)
-			{
-				if(control is Button && control.Text == text)
-				{
-					((Button)control).PerformClick();
-					return true;
-				}
-				if(Click(control, text)) return true;
-			}
-			return false;
 		}
 	}
 }

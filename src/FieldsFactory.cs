@@ -14,6 +14,7 @@ namespace iContactCfg
 		private const string cfgFile = "cfg.dat";
 		private const string lngPrefix = "Lang\\";
 		private const string lngExt = ".clng";
+		private const int WM_CLOSE = 0x0010;
 		private static string msgHelpHdr = "Description";
 		private static string msgWrongInt = "Numeric value required.";
 		private static string msgWrongIntHdr = "Wrong Value";
@@ -71,6 +72,9 @@ namespace iContactCfg
 
 		[DllImport("coredll.dll")] 
 		public static extern Boolean DestroyWindow(IntPtr Window); 
+
+		[DllImport("coredll.dll")] 
+		public static extern IntPtr SendMessage(IntPtr Window, int Message, IntPtr wParam, IntPtr lParam); 
 		
 		~FieldsFactory()
 		{
@@ -78,14 +82,14 @@ namespace iContactCfg
 
 		/// <summary>
 		/// Compares each loaded setting with what its control now shows. A setting with no control
-		/// reads back as "", so it counts as changed unless its stored value is also "".
+		/// reads back as its stored value, so it never counts as changed.
 		/// </summary>
 		public bool HasConfigChanged()
 		{
 			string value;
 			foreach(SettingsMapItem item in settingsMap)
 			{
-                value = GetGuiFieldValue(item.name);
+                value = GetGuiFieldValue(item.name, item.value);
 				if(value.CompareTo(item.value) != 0) return true;
 			}
 			return false;
@@ -99,7 +103,7 @@ namespace iContactCfg
 			currentSection = "";
 			foreach(SettingsMapItem item in settingsMap)
 			{
-				item.value = GetGuiFieldValue(item.name);
+				item.value = GetGuiFieldValue(item.name, item.value);
 				// A section header is written only when the section differs from the previous
 				// entry. Entries of one section must therefore stay next to each other, or the
 				// header is written again.
@@ -121,15 +125,16 @@ namespace iContactCfg
 				sw.WriteLine("");
 			}
 			sw.Close();
-			// The running application is found by its window class name. Its window is destroyed
-			// before a new instance is started from the same folder.
+			// The running application is found by its window class name. Its window is asked to
+			// close, since a window of another process can't be destroyed from here, before a new
+			// instance is started from the same folder.
 			IntPtr iContactWnd = FindWindow("iContact", null);
 			if(iContactWnd.ToInt32() != 0)
 			{
 				DialogResult result = MessageBox.Show(msgRestartContacts, msgRestartContactsHdr, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1);
 				if(result == DialogResult.Yes)
 				{
-					DestroyWindow(iContactWnd);
+					SendMessage(iContactWnd, WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
 					try
 					{
 						System.Diagnostics.Process.Start(programPath+@"\"+iContactExe, "");
@@ -194,7 +199,7 @@ namespace iContactCfg
 						SettingsMapItem item = new SettingsMapItem();
 						item.name = field.name;
 						item.section = "main";
-						item.value = field.value;
+						item.value = "";
 						settingsMap.Add(item);
 						return item.value;
 					}
@@ -223,13 +228,14 @@ namespace iContactCfg
 		/// <summary>
 		/// Turns a control back into its stored form. Checkboxes give "1" or "0". Int combos give
 		/// the selected index, which is -1 when nothing is selected. File combos give the name
-		/// without its extension.
+		/// without its extension. Names match case-insensitively, as when the settings are read,
+		/// and defValue is returned when no control holds a value for the name.
 		/// </summary>
-		private string GetGuiFieldValue(string fieldName)
+		private string GetGuiFieldValue(string fieldName, string defValue)
 		{
 			foreach(ControlMapItem item in controlMap)
 			{
-				if(item.control != null && item.field != null && item.field.name.CompareTo(fieldName) == 0)
+				if(item.control != null && item.field != null && item.field.name.ToLower().CompareTo(fieldName.ToLower()) == 0)
 				{
 					switch(item.field.type)
 					{
@@ -251,7 +257,7 @@ namespace iContactCfg
 					}
 				}
 			}
-			return "";
+			return defValue;
 		}
 
 		private void ReadSettings()
@@ -270,11 +276,17 @@ namespace iContactCfg
 			SettingsMapItem item = new SettingsMapItem();
 			// The same item is refilled on every call and copied into the map. Each call starts a
 			// new comments list, so the copies do not share comments.
-			while(GetIniPair(item, settingsData, ref lineNo))
+			try
 			{
-				settingsMap.Add(new SettingsMapItem(item));
+				while(GetIniPair(item, settingsData, ref lineNo))
+				{
+					settingsMap.Add(new SettingsMapItem(item));
+				}
 			}
-			settingsData.Close();
+			finally
+			{
+				settingsData.Close();
+			}
 		}
 
 		private bool GetIniPair(SettingsMapItem item, TextReader data, ref int lineNo)
@@ -309,7 +321,8 @@ namespace iContactCfg
 					}
 					item.section = currentSection;
 					item.name = pair[0];
-					item.value = pair[1];
+					// The value is all that follows the first "=", so it may hold "=" itself.
+					item.value = line.Substring(pair[0].Length+1);
 					return true;
 				}
 			}
@@ -533,6 +546,18 @@ namespace iContactCfg
 						{
 							((CheckBox)c.control).Checked = ((int.Parse(value)==1)?true:false);
 						}
+						else if(field.type == MyFieldType.ftIntCombo)
+						{
+							try
+							{
+								// An int combo's default is an entry's index, as it is stored. One
+								// that is not a number or is out of range selects nothing.
+								((ComboBox)c.control).SelectedIndex = int.Parse(value);
+							}
+							catch(Exception)
+							{
+							}
+						}
 						else if(c.control is TextBox)
 						{
 							((TextBox)c.control).Text = value;
@@ -578,9 +603,9 @@ namespace iContactCfg
 			}
 			if(currentPage != null) currentPage.ResumeLayout(false);
 			cfg.Close();
+			if(controlMap.Count == 0) throw new Exception("No valid data found in "+cfgFile+", please check its contents");
 			// The About page is added last, so it is always the final tab.
 			AddAbout(tabCtrl);
-			if(controlMap.Count == 0) throw new Exception("No valid data found in "+cfgFile+", please check its contents");
 		}
 
 		private void AddAbout(TabControl tabs)

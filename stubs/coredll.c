@@ -1,5 +1,5 @@
-/* Stand-in for the pocket device's coredll.dll: only the two calls that the settings editor
-   makes. Here a "window" is a running process, and its class name is the program that it runs:
+/* Stand-in for the pocket device's coredll.dll: only the calls that the settings editor declares.
+   Here a "window" is a running process, and its class name is the program that it runs:
    FindWindow("iContact", ...) finds a process whose command line names iContact.exe. */
 #include <dirent.h>
 #include <signal.h>
@@ -8,6 +8,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <strings.h>
+#include <unistd.h>
 
 /* True when one of the NUL-separated arguments in args, with its folders split off by "/" or
    "\", is the file name wanted. */
@@ -56,7 +57,34 @@ intptr_t FindWindow(const char *className, const char *windowName)
 	return found;
 }
 
+/* As on the device, a window that another process made can't be destroyed from here. */
 int DestroyWindow(intptr_t window)
 {
-	return kill((pid_t)window, SIGTERM) == 0;
+	(void)window;
+	return 0;
+}
+
+/* WM_CLOSE (0x0010) ends the process, and the call returns once it has ended, as the window's
+   own default handling of WM_CLOSE destroys it before SendMessage returns. */
+intptr_t SendMessage(intptr_t window, unsigned int message, intptr_t wParam, intptr_t lParam)
+{
+	char path[64];
+	char state;
+	int i;
+	(void)wParam;
+	(void)lParam;
+	if(message != 0x0010 || kill((pid_t)window, SIGTERM) != 0) return 0;
+	snprintf(path, sizeof(path), "/proc/%d/stat", (int)window);
+	for(i = 0; i < 500; ++i)
+	{
+		FILE *f = fopen(path, "r");
+		int fields;
+		if(f == NULL) break;
+		/* An ended process that its parent has not yet reaped is a zombie, state Z. */
+		fields = fscanf(f, "%*d (%*[^)]) %c", &state);
+		fclose(f);
+		if(fields == 1 && state == 'Z') break;
+		usleep(10000);
+	}
+	return 0;
 }

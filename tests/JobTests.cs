@@ -51,13 +51,14 @@ namespace iContactCfg.Tests
 		[Fact]
 		public void MissingFieldTakesDefaultAndIsSavedUnderMain()
 		{
-			Replace("settings.ini", "FontSize=9\n", "");
-			Replace("settings.ini", "ShowPhotos=1\n", "");
+			foreach(string line in new string[] {"Language=english\n", "SortOrder=1\n", "FontSize=9\n", "ShowPhotos=1\n"}) Replace("settings.ini", line, "");
 			MainForm form = Open();
+			Assert.Equal("english", After<ComboBox>(form, "Language").SelectedItem);
+			Assert.Equal(0, After<ComboBox>(form, "Sort by").SelectedIndex);
 			Assert.Equal("9", After<TextBox>(form, "Font size").Text);
 			Assert.True(After<CheckBox>(form, "Show photos").Checked);
 			ClickMenu(form, "OK");
-			Assert.EndsWith("RingTone=\\Windows\\ring.wav\n\nFontSize=9\n\nShowPhotos=1\n\n", File.ReadAllText(Data("settings.ini")));
+			Assert.EndsWith("RingTone=\\Windows\\ring.wav\n\nLanguage=english\n\nSortOrder=0\n\nFontSize=9\n\nShowPhotos=1\n\n", File.ReadAllText(Data("settings.ini")));
 		}
 
 		[Fact]
@@ -107,8 +108,12 @@ namespace iContactCfg.Tests
 		[Fact]
 		public void OkSavesControlsKeepingSectionAndComments()
 		{
+			// A key is matched to its field in any letter case, and a key with no field is kept.
+			Replace("settings.ini", "FontSize=9", "fontsize=9");
+			File.AppendAllText(Data("settings.ini"), "Extra=kept\n\n");
+			string before = File.ReadAllText(Data("settings.ini"));
 			MainForm form = Open();
-			After<TextBox>(form, "Owner name").Text = "Anna";
+			After<TextBox>(form, "Owner name").Text = "Anna=B";
 			After<ComboBox>(form, "Language").SelectedItem = "german";
 			After<ComboBox>(form, "Sort by").SelectedIndex = 2;
 			After<TextBox>(form, "Font size").Text = "12";
@@ -120,10 +125,11 @@ namespace iContactCfg.Tests
 				Assert.Empty(dialogs.seen);
 			}
 			Assert.True(form.IsDisposed);
-			Assert.Equal(File.ReadAllText(Data(@"shipped/settings.ini"))
-				.Replace("Pocket User", "Anna").Replace("=english", "=german").Replace("SortOrder=1", "SortOrder=2")
-				.Replace("FontSize=9", "FontSize=12").Replace("ShowPhotos=1", "ShowPhotos=0").Replace(@"\Windows\ring.wav", @"\Storage Card\tone.wav"),
+			Assert.Equal(before
+				.Replace("Pocket User", "Anna=B").Replace("=english", "=german").Replace("SortOrder=1", "SortOrder=2")
+				.Replace("fontsize=9", "fontsize=12").Replace("ShowPhotos=1", "ShowPhotos=0").Replace(@"\Windows\ring.wav", @"\Storage Card\tone.wav"),
 				File.ReadAllText(Data("settings.ini")));
+			Assert.Equal("Anna=B", After<TextBox>(Open(), "Besitzer").Text);
 		}
 
 		[Fact]
@@ -137,17 +143,24 @@ namespace iContactCfg.Tests
 				{
 					found = FieldsFactory.FindWindow("iContact", null).ToInt32();
 				}
-				MainForm form = Open();
-				using(Dialogs dialogs = new Dialogs(answer))
+				try
 				{
-					ClickMenu(form, "OK");
-					Assert.Equal(new object[] {"Saved: Restart iContact?"}, dialogs.seen.ToArray());
+					MainForm form = Open();
+					using(Dialogs dialogs = new Dialogs(answer))
+					{
+						ClickMenu(form, "OK");
+						Assert.Equal(new object[] {"Saved: Restart iContact?"}, dialogs.seen.ToArray());
+					}
+					Assert.Equal(answer == DialogResult.Yes, running.WaitForExit(5000));
+					found = FieldsFactory.FindWindow("iContact", null).ToInt32();
+					Assert.NotEqual(0, found);
+					Assert.Equal(answer == DialogResult.No, found == running.Id);
 				}
-				Assert.Equal(answer == DialogResult.Yes, running.WaitForExit(5000));
-				found = FieldsFactory.FindWindow("iContact", null).ToInt32();
-				Assert.NotEqual(0, found);
-				Assert.Equal(answer == DialogResult.No, found == running.Id);
-				Process.GetProcessById(found).Kill();
+				finally
+				{
+					// No instance is left to ask the other tests' saves about a restart.
+					while((found = FieldsFactory.FindWindow("iContact", null).ToInt32()) != 0) Process.GetProcessById(found).Kill();
+				}
 			}
 		}
 

@@ -233,9 +233,10 @@ namespace iContactCfg
 		/// </summary>
 		private string GetGuiFieldValue(string fieldName, string defValue)
 		{
+			string name = fieldName.ToLower();
 			foreach(ControlMapItem item in controlMap)
 			{
-				if(item.control != null && item.field != null && item.field.name.ToLower().CompareTo(fieldName.ToLower()) == 0)
+				if(item.control != null && item.field != null && item.field.name.ToLower().CompareTo(name) == 0)
 				{
 					switch(item.field.type)
 					{

@@ -495,7 +495,7 @@ namespace iContactCfg
 							((MyIntComboField)field).values = new System.Collections.ArrayList(values.Length);
 							for(int i=0; i<values.Length; ++i)
 							{
-								((MyIntComboField)field).values.Add(Localize(values[i], (string)values[i].Clone()));
+								((MyIntComboField)field).values.Add(Localize(values[i], values[i]));
 							}
 							CreateIntComboField(c);
 						}
@@ -545,7 +545,7 @@ namespace iContactCfg
 					{
 						if(c.control is CheckBox)
 						{
-							((CheckBox)c.control).Checked = ((int.Parse(value)==1)?true:false);
+							((CheckBox)c.control).Checked = int.Parse(value)==1;
 						}
 						else if(field.type == MyFieldType.ftIntCombo)
 						{
@@ -946,7 +946,7 @@ namespace iContactCfg
 			c.help = CreateHelpButton(f);
 			ComboBox comboBox = new ComboBox();
 			foreach(string item in f.values) {
-				comboBox.Items.Add((string)item);
+				comboBox.Items.Add(item);
 			}
 			try
 			{
@@ -1012,7 +1012,7 @@ namespace iContactCfg
 			try
 			{
 				// A value that does not parse leaves the box unchecked.
-				checkBox.Checked = (int.Parse(f.value)==1)?true:false;
+				checkBox.Checked = int.Parse(f.value)==1;
 			}
 			catch(Exception)
 			{

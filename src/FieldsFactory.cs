@@ -86,11 +86,9 @@ namespace iContactCfg
 		/// </summary>
 		public bool HasConfigChanged()
 		{
-			string value;
 			foreach(SettingsMapItem item in settingsMap)
 			{
-                value = GetGuiFieldValue(item.name, item.value);
-				if(value.CompareTo(item.value) != 0) return true;
+				if(GetGuiFieldValue(item.name, item.value).CompareTo(item.value) != 0) return true;
 			}
 			return false;
 		}
@@ -129,7 +127,7 @@ namespace iContactCfg
 			// close, since a window of another process can't be destroyed from here, before a new
 			// instance is started from the same folder.
 			IntPtr iContactWnd = FindWindow("iContact", null);
-			if(iContactWnd.ToInt32() != 0)
+			if(iContactWnd != IntPtr.Zero)
 			{
 				DialogResult result = MessageBox.Show(msgRestartContacts, msgRestartContactsHdr, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1);
 				if(result == DialogResult.Yes)

@@ -613,30 +613,30 @@ namespace iContactCfg
 			currentPage.Text = "?";
 			tabs.TabPages.Add(currentPage);
 			int nTop = nMarginTop;
-			ControlMapItem c_sep1 = new ControlMapItem();
-			c_sep1.field = new MySeparatorField();
-			c_sep1.field.name = "About";
-			c_sep1.field.type = MyFieldType.ftSeparator;
-			c_sep1.field.label = msgAbout;
-			CreateSeparatorField(c_sep1);
-			if(c_sep1.control != null)
+			ControlMapItem aboutItem = new ControlMapItem();
+			aboutItem.field = new MySeparatorField();
+			aboutItem.field.name = "About";
+			aboutItem.field.type = MyFieldType.ftSeparator;
+			aboutItem.field.label = msgAbout;
+			CreateSeparatorField(aboutItem);
+			if(aboutItem.control != null)
 			{
-				currentPage.Controls.Add(c_sep1.control);
+				currentPage.Controls.Add(aboutItem.control);
 			}
-			controlMap.Add(c_sep1);
-			AlignItem(c_sep1, ref nTop);
-			ControlMapItem c_sep2 = new ControlMapItem();
-			c_sep2.field = new MySeparatorField();
-			c_sep2.field.name = "Version";
-			c_sep2.field.type = MyFieldType.ftSeparator;
-			c_sep2.field.label = msgVersion;
-			CreateSeparatorField(c_sep2);
-			if(c_sep2.control != null)
+			controlMap.Add(aboutItem);
+			AlignItem(aboutItem, ref nTop);
+			ControlMapItem versionItem = new ControlMapItem();
+			versionItem.field = new MySeparatorField();
+			versionItem.field.name = "Version";
+			versionItem.field.type = MyFieldType.ftSeparator;
+			versionItem.field.label = msgVersion;
+			CreateSeparatorField(versionItem);
+			if(versionItem.control != null)
 			{
-				currentPage.Controls.Add(c_sep2.control);
+				currentPage.Controls.Add(versionItem.control);
 			}
-			controlMap.Add(c_sep2);
-			AlignItem(c_sep2, ref nTop);
+			controlMap.Add(versionItem);
+			AlignItem(versionItem, ref nTop);
 		}
 
 		private bool GetPairDefault(ref string value, TextReader data, string file, ref int lineNo)

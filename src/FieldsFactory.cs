@@ -547,15 +547,8 @@ namespace iContactCfg
 						}
 						else if(field.type == MyFieldType.ftIntCombo)
 						{
-							try
-							{
-								// An int combo's default is an entry's index, as it is stored. One
-								// that is not a number or is out of range selects nothing.
-								((ComboBox)c.control).SelectedIndex = int.Parse(value);
-							}
-							catch(Exception)
-							{
-							}
+							// An int combo's default is an entry's index, as it is stored.
+							SelectIndex((ComboBox)c.control, value);
 						}
 						else if(c.control is TextBox)
 						{
@@ -946,16 +939,20 @@ namespace iContactCfg
 			foreach(string item in f.values) {
 				comboBox.Items.Add(item);
 			}
+			SelectIndex(comboBox, f.value);
+			c.control = comboBox;
+		}
+
+		private void SelectIndex(ComboBox comboBox, string index)
+		{
 			try
 			{
-				// A stored value that is not a number or is out of range leaves the combo
-				// unselected.
-				comboBox.SelectedIndex = int.Parse(f.value);
+				// An index that is not a number or is out of range leaves the combo unselected.
+				comboBox.SelectedIndex = int.Parse(index);
 			}
 			catch(Exception)
 			{
 			}
-			c.control = comboBox;
 		}
 
 		private void CreateIntField(ControlMapItem c)
